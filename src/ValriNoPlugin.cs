@@ -9,6 +9,7 @@ using System.Runtime.InteropServices;
 using System.Xml;
 using System.Threading;
 using System.Text.RegularExpressions;
+using System.Globalization;
 using System.Configuration.Install;
 
 namespace ValriNo
@@ -363,7 +364,7 @@ namespace ValriNo
 			get { return c_szEmail; } 
 			set {
 				if(value.Length > 50)
-					throw(new ApplicationException("The Customer ID can be a maximum of 50 alpha-numeric and special characters."));
+					throw(new ApplicationException("The Email can be a maximum of 50 alpha-numeric and special characters."));
 				c_szEmail = value; 
 			} 
 		}
@@ -517,7 +518,7 @@ namespace ValriNo
 				Regex regex = new Regex("[^0-9]");
 				string szTemp = regex.Replace(value.ToString(), "");
 				if(szTemp.Length > 20)
-					throw(new ApplicationException("The ACH Route can be a maximum of 20 digits."));
+					throw(new ApplicationException("The ACH Account can be a maximum of 20 digits."));
 				c_szAchAccount = szTemp; 
 			} 
 		}
@@ -667,8 +668,8 @@ namespace ValriNo
 			} 
 		}
 		/// <summary>
-		/// This value is set only by SendData when the reply contains payment_token_id. It is not
-		/// cleared at the start of SendData, so it can still hold a value from an earlier call.
+		/// This value is set only by SendData when the reply contains payment_token_id. It is
+		/// cleared at the start of SendData with the other results.
 		/// </summary>
 		public string PaymentTokenId
 		{
@@ -698,6 +699,7 @@ namespace ValriNo
 			c_szAVS = String.Empty;
 			c_szPhardCode = String.Empty;
 			c_szTime = String.Empty;
+			c_szPaymentTokenId = String.Empty;
 
 			string szResult;
 
@@ -710,9 +712,8 @@ namespace ValriNo
 			}
 			catch (Exception e)
 			{
-				// The exception text is concatenated without escaping, so this string is not
-				// always well-formed XML.
-				c_szReturnXml = "<ResponseData><status>Z</status><description>" + e.ToString() + "</description></ResponseData>";
+				// The exception text is escaped so that this string is well-formed XML.
+				c_szReturnXml = "<ResponseData><status>Z</status><description>" + HttpUtility.HtmlEncode(e.ToString()) + "</description></ResponseData>";
 				return false;
 			}
 
@@ -756,7 +757,7 @@ namespace ValriNo
 			{
 				node = doc.SelectSingleNode("//tran_amount");
 				if(node != null)
-					c_fTranAmount = float.Parse(node.InnerText);
+					c_fTranAmount = float.Parse(node.InnerText, CultureInfo.InvariantCulture);
 			}
 			catch {}
 
@@ -833,9 +834,9 @@ namespace ValriNo
 			catch {}
 			
 			// tran_date is read as yyyyMMdd and tran_time as HHmmss, then rebuilt as "MM/dd/yyyy
-			// HH:mm:ss" for DateTime.Parse. For example, date digits 4-5 become the month, 6-7 the
-			// day and 0-3 the year. If either part is shorter than expected, Substring throws and
-			// TranDate stays DateTime.MinValue.
+			// HH:mm:ss" for DateTime.Parse with the invariant culture. For example, date digits 4-5
+			// become the month, 6-7 the day and 0-3 the year. If either part is shorter than
+			// expected, Substring throws and TranDate stays DateTime.MinValue.
 			try
 			{
 				if(c_szTime.Length > 0 && szDate.Length > 0)
@@ -844,7 +845,7 @@ namespace ValriNo
 						+ szDate.Substring(0,4) + " "
 						+ c_szTime.Substring(0,2) + ":"
 						+ c_szTime.Substring(2,2) + ":"
-						+ c_szTime.Substring(4,2));
+						+ c_szTime.Substring(4,2), CultureInfo.InvariantCulture);
 			}
 			catch {}
 			
@@ -1013,10 +1014,9 @@ namespace ValriNo
 			// zero.
 			if(sbPostData.Length > 0)
 				sbPostData.Append("&");
-			// "{0:C}" formats with the current culture and then drops "$". Under en-US, 12.5
-			// becomes "$12.50" and is sent as "12.50". The value is rounded to two decimals and is
-			// not URL-encoded.
-			sbPostData.Append("x_amount=" + String.Format("{0:C}", c_fAmount).Replace("$", String.Empty));
+			// Sent as a plain number with two decimals and a "." point, whatever the culture: 1234.5
+			// becomes "1234.50". It is not URL-encoded.
+			sbPostData.Append("x_amount=" + c_fAmount.ToString("0.00", CultureInfo.InvariantCulture));
 
 			if(c_dtProcessDate.CompareTo(DateTime.MinValue) != 0)
 			{
