@@ -1209,19 +1209,18 @@ namespace ValriNo
 			webRequest.Timeout = 10000;
 			((HttpWebRequest)webRequest).UserAgent = "ValriNo .Net Plugin";
 			
-			WebResponse webResponse = webRequest.GetResponse();
-
-			// The reply is decoded as Windows-1252 (code page 1252). PostData instead uses the
-			// StreamReader default, which is UTF-8.
-			Encoding enc = System.Text.Encoding.GetEncoding(1252);
-			StreamReader loResponseStream = new StreamReader(webResponse.GetResponseStream(),enc);
-
-			szResult = loResponseStream.ReadToEnd();
-
-			// The response is closed before the reader that wraps its stream. The text has already
-			// been read in full, so the result is unaffected.
-			webResponse.Close();
-			loResponseStream.Close();
+			// The response and the reader are closed even when reading throws, so that a failed
+			// read does not hold the connection to the gateway.
+			using (WebResponse webResponse = webRequest.GetResponse())
+			{
+				// The reply is decoded as Windows-1252 (code page 1252). PostData instead uses the
+				// StreamReader default, which is UTF-8.
+				Encoding enc = System.Text.Encoding.GetEncoding(1252);
+				using (StreamReader loResponseStream = new StreamReader(webResponse.GetResponseStream(),enc))
+				{
+					szResult = loResponseStream.ReadToEnd();
+				}
+			}
 			
 			return szResult;
 		}
@@ -1247,22 +1246,21 @@ namespace ValriNo
 
 			webRequest.ContentLength = bytes.Length;
 			
-			Stream outputStream = webRequest.GetRequestStream();  
-			outputStream.Write(bytes, 0, bytes.Length);  
 			// The request stream must be closed after writing the body and before GetResponse, so
-			// that the request is complete when it is sent.
-			outputStream.Close();
+			// that the request is complete when it is sent. It and the response are closed even
+			// when a call throws.
+			using (Stream outputStream = webRequest.GetRequestStream())
+			{
+				outputStream.Write(bytes, 0, bytes.Length);  
+			}
 			
 			// query the server for its response
-			WebResponse webResponse = webRequest.GetResponse();
-
-			StreamReader loResponseStream = new 
-				StreamReader(webResponse.GetResponseStream());
-
-			szResult = loResponseStream.ReadToEnd();
-
-			webResponse.Close();
-			loResponseStream.Close();
+			using (WebResponse webResponse = webRequest.GetResponse())
+			using (StreamReader loResponseStream = new 
+				StreamReader(webResponse.GetResponseStream()))
+			{
+				szResult = loResponseStream.ReadToEnd();
+			}
 			
 			return szResult;
 		}
